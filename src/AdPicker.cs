@@ -297,9 +297,9 @@ namespace OSIsoft.Setup.AdPicker
         {
             m_Scope[0].flType = (int)adPickerScopeType.DSOP_SCOPE_TYPE_TARGET_COMPUTER | (int)adPickerScopeType.DSOP_SCOPE_TYPE_UPLEVEL_JOINED_DOMAIN;
             m_Scope[0].flScope = (int)adPickerScopeFormat.DSOP_SCOPE_FLAG_STARTING_SCOPE;
-            // Unlike the constructors and the DownlevelFilter setter, this stores the flag without
-            // the 2^31 shift. Scope 1 is not touched at all.
-            m_Scope[0].FilterFlags.flDownlevel = (int)adPickerDownlevelFilter.DSOP_DOWNLEVEL_FILTER_USERS;
+            // Stored with the same 2^31 shift as in the constructors and the DownlevelFilter
+            // setter. Scope 1 is not touched at all.
+            m_Scope[0].FilterFlags.flDownlevel = (int)((int)adPickerDownlevelFilter.DSOP_DOWNLEVEL_FILTER_USERS - 2147483648L);
             m_Scope[0].FilterFlags.Uplevel.flBothModes = (int)adPickerUplevelFilter.DSOP_FILTER_USERS;
             m_Scope[0].FilterFlags.Uplevel.flMixedModeOnly = (int)adPickerUplevelFilter.DSOP_FILTER_USERS;
             m_Scope[0].FilterFlags.Uplevel.flNativeModeOnly = (int)adPickerUplevelFilter.DSOP_FILTER_USERS;

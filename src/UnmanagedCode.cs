@@ -70,7 +70,7 @@ namespace OSIsoft.Setup.AdPicker
         /// declared, in that order.
         /// </summary>
         void Initialize([In] ref dsopInitInfo InitInfo);
-        void InvokeDialog([In] IntPtr hwndParent, ref IDataObject ppdoSelection);
+        void InvokeDialog([In] IntPtr hwndParent, [In, Out] ref IDataObject ppdoSelection);
     }
     #endregion
 
