@@ -170,7 +170,8 @@ namespace OSIsoft.Setup.AdPicker
                 }
             }
 
-            var ntAccount = new NTAccount(rawSid);
+            // An account name separates domain or computer and user with a backslash.
+            var ntAccount = new NTAccount(rawSid.Replace('/', '\\'));
             return ntAccount.ToString();
         }
     }

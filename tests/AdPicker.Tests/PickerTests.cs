@@ -53,8 +53,8 @@ namespace OSIsoft.Setup.AdPicker.Tests
         {
             var picker = new AdPicker(false, false);
 
-            Assert.Equal("PC1/alice", Translate(picker, "WinNT://WORKGROUP/PC1/alice"));
-            Assert.Equal("CORP/bob", Translate(picker, "WinNT://CORP/bob"));
+            Assert.Equal(@"PC1\alice", Translate(picker, "WinNT://WORKGROUP/PC1/alice"));
+            Assert.Equal(@"CORP\bob", Translate(picker, "WinNT://CORP/bob"));
             // S-1-5-21-1-2-3-1001, an account that no one here knows.
             Assert.Throws<IdentityNotMappedException>(() => Translate(picker, "LDAP://<SID=010500000000000515000000010000000200000003000000E9030000>"));
             Assert.Throws<FormatException>(() => Translate(picker, "LDAP://<SID=0102000000000005200000002002ZZ00>"));
