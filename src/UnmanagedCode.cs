@@ -39,7 +39,7 @@ namespace OSIsoft.Setup.AdPicker
         [DllImport("kernel32.dll")]
         public static extern int GlobalUnlock([In] IntPtr hMem);
 
-        [DllImport("ole32.dll", PreserveSig = false)]
+        [DllImport("ole32.dll")]
         public static extern void ReleaseStgMedium([In, Out] ref stgMedium medium);
 
         [DllImport("ActiveDS.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
