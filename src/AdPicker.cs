@@ -335,9 +335,13 @@ namespace OSIsoft.Setup.AdPicker
             }
 
             var size = Marshal.SizeOf(typeof(dsopScopeInitInfo));
-            // A new unmanaged block is allocated on every run, but only the last one is freed in
-            // Dispose.
-            m_ArrayPointer = Marshal.AllocHGlobal(size * ScopeInfoCount);
+            // The unmanaged block is allocated on the first run and reused on later ones, where
+            // StructureToPtr first frees the strings of the previous copy. Dispose frees it.
+            var reused = m_ArrayPointer != IntPtr.Zero;
+            if (!reused)
+            {
+                m_ArrayPointer = Marshal.AllocHGlobal(size * ScopeInfoCount);
+            }
             for (var i = 0; i < ScopeInfoCount; i++)
             {
                 unsafe
@@ -345,7 +349,7 @@ namespace OSIsoft.Setup.AdPicker
                     var pointer = (byte*)(IntPtr)m_ArrayPointer;
                     // Each scope struct is copied to its own slot in the unmanaged array. For
                     // example, with a size of 64 bytes, scope 1 starts at byte 64.
-                    Marshal.StructureToPtr(m_Scope[i], (IntPtr)(pointer + size * i), false);
+                    Marshal.StructureToPtr(m_Scope[i], (IntPtr)(pointer + size * i), reused);
                 }
             }
 
