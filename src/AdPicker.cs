@@ -112,7 +112,16 @@ namespace OSIsoft.Setup.AdPicker
             // Only the first selection is read; any further entries in ReturnValues are ignored.
             // The constructor sets ReturnFormat to ADsPath, so the string here is a path, not a
             // display name.
-            SidString = TranslateDialogResultToSidString(_adPicker.ReturnValues[0].ToString());
+            try
+            {
+                SidString = TranslateDialogResultToSidString(_adPicker.ReturnValues[0].ToString());
+            }
+            catch (IdentityNotMappedException)
+            {
+                // A SID that no account name answers to counts as nothing selected.
+                SidString = string.Empty;
+                return false;
+            }
             return true;
         }
 
@@ -142,7 +151,8 @@ namespace OSIsoft.Setup.AdPicker
                 }
                 var si = new SecurityIdentifier(realSid, 0);
                 // Translate throws IdentityNotMappedException when the SID cannot be resolved to
-                // an account name, for example an orphaned SID or an unreachable domain.
+                // an account name, for example an orphaned SID or an unreachable domain;
+                // ShowDialog catches it.
                 return si.Translate(typeof(NTAccount)).Value;
             }
 
