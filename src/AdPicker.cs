@@ -226,7 +226,7 @@ namespace OSIsoft.Setup.AdPicker
             // directly, so scope 0 holds the main filters and scope 1 holds the "Default" filters.
             m_Scope = new dsopScopeInitInfo[ScopeInfoCount];
             m_Scope[0].cbSize = Marshal.SizeOf(typeof(dsopScopeInitInfo));
-            m_Scope[0].pwzADZPath = null;
+            m_Scope[0].pwzADsPath = null;
             m_Scope[0].pwzDcName = null;
             m_Scope[0].hr = null;
             m_Scope[0].flType = (int)adPickerScopeType.DSOP_SCOPE_TYPE_TARGET_COMPUTER | (int)adPickerScopeType.DSOP_SCOPE_TYPE_UPLEVEL_JOINED_DOMAIN;
@@ -239,7 +239,7 @@ namespace OSIsoft.Setup.AdPicker
             m_Scope[0].FilterFlags.Uplevel.flMixedModeOnly = (int)adPickerUplevelFilter.DSOP_FILTER_USERS;
             m_Scope[0].FilterFlags.Uplevel.flNativeModeOnly = (int)adPickerUplevelFilter.DSOP_FILTER_USERS;
             m_Scope[1].cbSize = Marshal.SizeOf(typeof(dsopScopeInitInfo));
-            m_Scope[1].pwzADZPath = null;
+            m_Scope[1].pwzADsPath = null;
             m_Scope[1].pwzDcName = null;
             m_Scope[1].hr = null;
             m_Scope[1].flType = (int)adPickerScopeType.DSOP_SCOPE_TYPE_TARGET_COMPUTER | (int)adPickerScopeType.DSOP_SCOPE_TYPE_UPLEVEL_JOINED_DOMAIN;
@@ -270,7 +270,7 @@ namespace OSIsoft.Setup.AdPicker
             m_Options.apwzAttributeNames = null;
             m_Scope = new dsopScopeInitInfo[ScopeInfoCount];
             m_Scope[0].cbSize = Marshal.SizeOf(typeof(dsopScopeInitInfo));
-            m_Scope[0].pwzADZPath = null;
+            m_Scope[0].pwzADsPath = null;
             m_Scope[0].pwzDcName = null;
             m_Scope[0].hr = null;
             m_Scope[0].flType = (int)adPickerScopeType.DSOP_SCOPE_TYPE_TARGET_COMPUTER | (int)adPickerScopeType.DSOP_SCOPE_TYPE_UPLEVEL_JOINED_DOMAIN;
@@ -280,7 +280,7 @@ namespace OSIsoft.Setup.AdPicker
             m_Scope[0].FilterFlags.Uplevel.flMixedModeOnly = (int)adPickerUplevelFilter.DSOP_FILTER_USERS;
             m_Scope[0].FilterFlags.Uplevel.flNativeModeOnly = (int)adPickerUplevelFilter.DSOP_FILTER_USERS;
             m_Scope[1].cbSize = Marshal.SizeOf(typeof(dsopScopeInitInfo));
-            m_Scope[1].pwzADZPath = null;
+            m_Scope[1].pwzADsPath = null;
             m_Scope[1].pwzDcName = null;
             m_Scope[1].hr = null;
             m_Scope[1].flType = (int)adPickerScopeType.DSOP_SCOPE_TYPE_TARGET_COMPUTER | (int)adPickerScopeType.DSOP_SCOPE_TYPE_UPLEVEL_JOINED_DOMAIN;

@@ -115,7 +115,7 @@ namespace OSIsoft.Setup.AdPicker
         public int flScope;
         public dsopFilterFlags FilterFlags;
         public string pwzDcName;
-        public string pwzADZPath;
+        public string pwzADsPath;
         public int* hr;
     }
 
