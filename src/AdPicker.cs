@@ -356,7 +356,7 @@ namespace OSIsoft.Setup.AdPicker
             {
                 unsafe
                 {
-                    var pointer = (byte*)(IntPtr)m_ArrayPointer;
+                    var pointer = (byte*)m_ArrayPointer;
                     // Each scope struct is copied to its own slot in the unmanaged array. For
                     // example, with a size of 64 bytes, scope 1 starts at byte 64.
                     Marshal.StructureToPtr(m_Scope[i], (IntPtr)(pointer + size * i), reused);
@@ -481,7 +481,7 @@ namespace OSIsoft.Setup.AdPicker
                     {
                         unsafe
                         {
-                            var pointer = (byte*)(IntPtr)m_ArrayPointer;
+                            var pointer = (byte*)m_ArrayPointer;
                             Marshal.DestroyStructure((IntPtr)(pointer + size * i), typeof(dsopScopeInitInfo));
                         }
                     }
