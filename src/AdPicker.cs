@@ -408,25 +408,25 @@ namespace OSIsoft.Setup.AdPicker
                         // count, so the selection entries start at offset 8.
                         var count = Marshal.ReadInt32(p);
                         m_dsObject = new object[count];
-                        var p2 = Marshal.SizeOf(typeof(IntPtr));
+                        var pointerSize = Marshal.SizeOf(typeof(IntPtr));
                         for (var i = 0; i < count; i++)
                         {
                             switch (m_ReturnFormat)
                             {
                                 case adPickerReturnFormat.ADsPath:
                                     // Each entry is six pointer-sized fields: name, ADs path,
-                                    // class, attributes, UPN and flags. For 64-bit (p2 = 8), entry
-                                    // 1's path is at 8 + 8 + 48 = 64.
-                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, p2 + 8 + i * (6 * p2)));
+                                    // class, UPN, fetched attributes and scope type. For 64-bit
+                                    // (pointerSize = 8), entry 1's path is at 8 + 8 + 48 = 64.
+                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, pointerSize + 8 + i * (6 * pointerSize)));
                                     break;
                                 case adPickerReturnFormat.Class:
-                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, p2 * 2 + 8 + i * (6 * p2)));
+                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, pointerSize * 2 + 8 + i * (6 * pointerSize)));
                                     break;
                                 case adPickerReturnFormat.Name:
-                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, 8 + i * (6 * p2)));
+                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, 8 + i * (6 * pointerSize)));
                                     break;
                                 case adPickerReturnFormat.Object:
-                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, p2 + 8 + i * (6 * p2)));
+                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, pointerSize + 8 + i * (6 * pointerSize)));
                                     try
                                     {
                                         object result;
@@ -442,7 +442,7 @@ namespace OSIsoft.Setup.AdPicker
                                     }
                                     break;
                                 case adPickerReturnFormat.UPN:
-                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, p2 * 3 + 8 + i * (6 * p2)));
+                                    m_dsObject[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, pointerSize * 3 + 8 + i * (6 * pointerSize)));
                                     break;
                             }
                         }
